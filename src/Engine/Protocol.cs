@@ -1,6 +1,6 @@
+using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace Cosmos.Patching;
@@ -41,7 +41,7 @@ public static class Chunking
 {
     private const int MinimumSize = 64 * 1024, MaximumSize = 1024 * 1024;
     private static readonly ImmutableArray<ulong> Gear = [.. Enumerable.Range(0, 256).Select(value =>
-        System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(SHA256.HashData([(byte)value])))];
+        BinaryPrimitives.ReadUInt64LittleEndian(SHA256.HashData([(byte)value])))];
     public static string Hash(ReadOnlySpan<byte> data) => Convert.ToHexStringLower(SHA256.HashData(data));
     public static IEnumerable<byte[]> Read(Stream input, CancellationToken token = default)
     {
