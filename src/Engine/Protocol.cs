@@ -23,7 +23,7 @@ public static class Protocol
             throw new InvalidDataException("Invalid patch recipe.");
         foreach (var chunk in recipe.Chunks)
             if (!IsHash(chunk.Sha256) || !IsHash(chunk.EncodedSha256) || chunk.EncodedSize < 1 || chunk.EncodedSize > chunk.Size ||
-                chunk.Size > 1024 * 1024 || chunk.Encoding is not ("raw" or "br") ||
+                chunk.Size > Chunking.MaximumSize || chunk.Encoding is not ("raw" or "br") ||
                 (chunk.Encoding == "raw" && (chunk.EncodedSha256 != chunk.Sha256 || chunk.EncodedSize != chunk.Size)))
                 throw new InvalidDataException("Invalid patch chunk.");
     }
@@ -39,7 +39,7 @@ public static class Protocol
 
 public static class Chunking
 {
-    private const int MinimumSize = 64 * 1024, MaximumSize = 1024 * 1024;
+    internal const int MinimumSize = 64 * 1024, MaximumSize = 1024 * 1024;
     private static readonly ImmutableArray<ulong> Gear = [.. Enumerable.Range(0, 256).Select(value =>
         BinaryPrimitives.ReadUInt64LittleEndian(SHA256.HashData([(byte)value])))];
     public static string Hash(ReadOnlySpan<byte> data) => Convert.ToHexStringLower(SHA256.HashData(data));
